@@ -2,6 +2,7 @@ using Sellaro.Ali.Utility;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -32,7 +33,7 @@ namespace Sellaro.Ali.Tts
                 {"SignatureMethod","HMAC-SHA1"},
                 {"SignatureVersion","1.0"},
                 {"SignatureNonce",Guid.NewGuid().ToString("D") },
-                {"Timestamp",DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") },
+                {"Timestamp",DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) },
             };
 
             // The signature is computed over the parameters before "Signature" is added, so it

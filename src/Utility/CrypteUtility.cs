@@ -35,8 +35,10 @@ namespace Sellaro.Ali.Utility
 
             // The HMAC key is the secret followed by "&"; signing with the bare secret yields a
             // different, rejected signature.
-            var signer = new HMACSHA1(Encoding.UTF8.GetBytes(accessKeySecret + "&"));
-            return Convert.ToBase64String(signer.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
+            using (var signer = new HMACSHA1(Encoding.UTF8.GetBytes(accessKeySecret + "&")))
+            {
+                return Convert.ToBase64String(signer.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
+            }
         }
 
         public static string PercentEncode(string value)
