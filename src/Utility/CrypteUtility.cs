@@ -11,7 +11,7 @@ namespace Sellaro.Ali.Utility
     {
         private static string BuildEncryptString(Dictionary<string, string> dict)
         {
-            // Keys are sorted ordinally-by-default string order so the canonical query string is
+            // Keys are sorted in the default string order so the canonical query string is
             // stable and matches what the server rebuilds before checking the signature.
             var sortedKeyArray = dict.Keys.OrderBy(x => x).ToArray();
 
